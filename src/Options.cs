@@ -335,7 +335,7 @@ namespace ELDEVIK
             shortModels.Add("955", "9500 SO");
 
             shortModels.Add("852", "8500 SS");
-            shortModels.Add("851", "8500 S0");
+            shortModels.Add("851", "8500 SO");
 
             shortModels.Add("M23", "2300 HS");
             shortModels.Add("M22", "2200 VS");

@@ -10,6 +10,7 @@ namespace ELDEVIK
 {
     public enum UpdateStates
     {
+        Uninitialized = 0,
         Disconnected = 0,
         Connected = 1,
         Updating = 2,
@@ -213,13 +214,13 @@ namespace ELDEVIK
                     }
                     else
                     {
-                        // Model must be at least as long as the filter, or Substring throws. On
-                        // this path a prefix match returns true without the EC level check.
+                        // Model must be at least as long as the filter, or Substring throws. A
+                        // prefix match decides the result through the EC level check.
                         String ShortModel = Model.Substring(0, o.ModelNumberFilter.Length);
 
                         if (o.ModelNumberFilter.CompareTo(ShortModel) == 0)
                         {
-                            return true;
+                            return ECLevelCheck(o);
                         }
 
                         return false;

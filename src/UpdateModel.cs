@@ -24,6 +24,26 @@ namespace ELDEVIK
         /// FinishedUpdate - Event to Signal Update of Scanner has Failed or Succeeded.
         /// </summary>
         public event FinishUpdate FinishedUpdate;
+
+        /// <summary>
+        /// Creates The Model Of The Scanner Named In The Options
+        /// </summary>
+        /// <param name="options">Options for Connecting</param>
+        public UpdateModel(Options options)
+        {
+            FinishedUpdate += new FinishUpdate(UpdateModel_FinishedUpdate);
+            Notification += new UpdateState(UpdateModel_Notification);
+            Message += new StatusMessage(UpdateModel_Message);
+
+            //SCANNER SERVICE OBJECT REGISTRY KEY - SERIAL SETTINGS ARE WRITTEN INTO IT
+            OposKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OLEforRetail\ServiceOPOS\Scanner\" + options.ScannerName, true);
+
+            Scanner = new OPOSScannerClass();
+            Scanner.ErrorEvent += Scanner_ErrorEvent;
+            Scanner.DirectIOEvent += Scanner_DirectIOEvent;
+            Scanner.DataEvent += Scanner_DataEvent;
+            Scanner.StatusUpdateEvent += Scanner_StatusUpdateEvent;
+        }
         
         /// <summary>
         /// Finish Update Handler
