@@ -22,14 +22,14 @@ namespace ELDEVIK.Tests
         private string DriverValues { get { return Path.Combine(Registry, "LocalMachine/software/oleforretail/serviceopos/scanner/usbscanner/values.xml"); } }
 
         /// <summary>
-        /// Installs the scanner, with a stats file of the given model and EC level in place of the
-        /// sample one where a model is given.
+        /// Installs the scanner, with a stats file of the given model at EC level 0400 in place of
+        /// the sample one where a model is given.
         /// </summary>
-        private void Install(string model = null, string ecLevel = "0400", string ports = "")
+        private void Install(string model = null, string ports = "")
         {
             Directory.CreateDirectory(Path.GetDirectoryName(StatsFile));
             if (model != null)
-                File.WriteAllLines(StatsFile, new[] { "TopModelNumber = " + model, "ApplicationRevisionLevel = " + ecLevel, "ConfigurationFileID = CFG0001" });
+                File.WriteAllLines(StatsFile, new[] { "TopModelNumber = " + model, "ApplicationRevisionLevel = 0400", "ConfigurationFileID = CFG0001" });
             Process p = Start("bash", Quote(Path.GetFullPath(Path.Combine(Bin, "../../../../../stubs/opos-install")), "usbscanner", Path.GetDirectoryName(StatsFile)) + " " + ports);
             p.WaitForExit();
             Assert.Equal(0, p.ExitCode);
