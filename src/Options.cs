@@ -39,7 +39,7 @@ namespace ELDEVIK
          
 
 
-        [Option('E', "Enabled", Required = false, HelpText = "Leave the scanner in the Enabled state after firmware update. [Default = true]")]
+        [Option('E', "Enabled", Required = false, HelpText = "Leave the scanner in the Enabled state after firmware update. [Default = false]")]
         public bool LeaveEnabled 
         {
             get
@@ -51,7 +51,7 @@ namespace ELDEVIK
                 _LeaveEnabled = value;
             }
         }
-        private bool _LeaveEnabled=true;
+        private bool _LeaveEnabled=false;
 
         /// <summary>
         /// Starts at int.MaxValue when the switch is absent.
@@ -123,10 +123,12 @@ namespace ELDEVIK
                         {
                             if (key.GetValue(vSubKey).ToString().CompareTo(comport) == 0)
                             {
+                                key.Close();
                                 _ComPort = value;
                                 return;
                             }
                         }
+                        key.Close();
                     }
 
                     // Reached both when the SERIALCOMM key is missing and when no entry matches.
@@ -304,6 +306,7 @@ namespace ELDEVIK
                     ex.AppendLine("Use one of the following scanner names:");
                     foreach (string name in key.GetSubKeyNames())
                         ex.AppendLine(name);
+                    key.Close();
 
                     // The error lists every valid name so the user can pick one.
                     throw new Exception(ex.ToString());
@@ -402,6 +405,7 @@ namespace ELDEVIK
                     {
                         sb.AppendLine("\t" + name);
                     }
+                    key.Close();
                 }
             }
             catch (Exception ex)

@@ -11,7 +11,7 @@ namespace ELDEVIK
     class SaveRestoreRegistry
     {
         private string RegKey;
-        private Dictionary<string, string> DataSaver = new Dictionary<string, string>();
+        private Dictionary<string, KeyValuePair<object, RegistryValueKind>> DataSaver = new Dictionary<string, KeyValuePair<object, RegistryValueKind>>();
         private RegistryKey key;
         public SaveRestoreRegistry(string key_name)
         {
@@ -28,10 +28,9 @@ namespace ELDEVIK
                 if (key == null)
                     return false;
 
-                // Each value is stored as its string form, so a restored value is always written
-                // back as a string even if it was a number or binary.
+                // Each value is stored with its kind, unexpanded, so it is written back as it was.
                 foreach (string vSubValue in key.GetValueNames())
-                    DataSaver.Add(vSubValue, key.GetValue(vSubValue).ToString());
+                    DataSaver.Add(vSubValue, new KeyValuePair<object, RegistryValueKind>(key.GetValue(vSubValue, null, RegistryValueOptions.DoNotExpandEnvironmentNames), key.GetValueKind(vSubValue)));
 
 
                 key.Close();
@@ -64,7 +63,7 @@ namespace ELDEVIK
                 // If Save failed or found no key, this map is empty and the restore only leaves
                 // the key with no values.
                 foreach (string vSubKey in DataSaver.Keys)
-                    key.SetValue(vSubKey, DataSaver[vSubKey]);
+                    key.SetValue(vSubKey, DataSaver[vSubKey].Key, DataSaver[vSubKey].Value);
 
                 key.Close();
                 key = null;

@@ -72,11 +72,13 @@ namespace ELDEVIK
                 //SET THE NEW BAUD RATE - NEXT CONNECT WILL BE MADE WITH THIS BAUD RATE
                 this.ReconnectBaudRate = options.ReconnectBaudRate;
 
-                Scanner.UpdateFirmware(options.HostDownloadFile);
                 Log("Begining Firmware Update.");
                 // While Updating, disconnect is refused until a status event sets the state back
-                // to Connected.
+                // to Connected; it is set first, as those events may come before the call returns.
                 ChangeState(UpdateStates.Updating);
+                int result = Scanner.UpdateFirmware(options.HostDownloadFile);
+                if (result != (int)OPOSCONSTANTSLib.OPOS_Constants.OPOS_SUCCESS)
+                    return Error("Invalid Update Firmware Result: " + result);
             }
             catch (Exception ex)
             {

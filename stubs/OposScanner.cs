@@ -4,7 +4,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Microsoft.Win32;
 
 namespace OPOSCONSTANTSLib
@@ -97,13 +96,12 @@ namespace OposScanner_CCO
         }
 
         /// <summary>
-        /// Starts the download and returns at once; the progress and the result come as status
-        /// update events from a thread of its own.
+        /// Downloads the file; the progress and the result come as status update events before
+        /// the call returns.
         /// </summary>
         public int UpdateFirmware(string FileName)
         {
-            string statsFile = StatsFolder() + DeviceName + ".PRF";
-            new Thread(() => Download(FileName, statsFile)).Start();
+            Download(FileName, StatsFolder() + DeviceName + ".PRF");
             return (int)OPOS_Constants.OPOS_SUCCESS;
         }
 
@@ -118,7 +116,6 @@ namespace OposScanner_CCO
 
         private void Download(string fileName, string statsFile)
         {
-            Thread.Sleep(500);
             for (int step = 1; step < 100; step += 49)
                 StatusUpdateEvent((int)OPOS_Constants.OPOS_SUE_UF_PROGRESS + step);
 

@@ -154,7 +154,7 @@ namespace ELDEVIK.Tests
             Assert.Contains("Update Status: 1", Output);
             Assert.Contains("Waiting for scanners to reset and come back online. (10 seconds)", Output);
             Assert.Contains("ConfigurationFileID : new.cfg", Output);
-            Assert.EndsWith("SCANNER UPDATED SUCCESSFULLY.", Output.Split(new[] { "\nFinish" }, StringSplitOptions.None)[0].Trim());
+            Assert.EndsWith("SCANNER UPDATED SUCCESSFULLY.\nScanner Model State Change: Uninitialized\nChange State: Uninitialized", Output.Split(new[] { "\nFinish" }, StringSplitOptions.None)[0].Trim());
         }
 
         [Fact]
@@ -174,11 +174,15 @@ namespace ELDEVIK.Tests
             Assert.DoesNotContain("SCANNER UPDATED", Output);
         }
 
-        [Fact]
-        public void SerialSettingsAreWrittenForTheRunAndRestored()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void SerialSettingsAreWrittenForTheRunAndRestored(bool leaveEnabled)
         {
             Install(ports: "3");
-            Process p = StartELDEVIK("-a", "usbscanner", "-v", "10", "-f", NewFile("new.cfg", "data"), "-c", "3", "-b", "38400", "-t", "19200", "-p", "E", "-d", "8", "-s", "2");
+            File.WriteAllText(DriverValues, "<values><value name=\"Flags\" type=\"int\">5</value></values>");
+            string[] args = { "-a", "usbscanner", "-v", "10", "-f", NewFile("new.cfg", "data"), "-c", "3", "-b", "38400", "-t", "19200", "-p", "E", "-d", "8", "-s", "2" };
+            Process p = StartELDEVIK(leaveEnabled ? args.Concat(new[] { "-E" }).ToArray() : args);
             while (!p.StandardOutput.ReadLine().StartsWith("Waiting for scanners"))
             {
             }
@@ -189,14 +193,16 @@ namespace ELDEVIK.Tests
                 Thread.Sleep(200);
                 during = File.ReadAllText(DriverValues);
             }
-            foreach (string value in new[] { ">COM3<", ">19200<", ">Even<", ">8<", ">2<", "DisableOnReleaseAndClose" })
+            foreach (string value in new[] { ">COM3<", ">19200<", ">Even<", ">8<", ">2<" })
                 Assert.Contains(value, during);
+            Assert.Equal(leaveEnabled, during.Contains("DisableOnReleaseAndClose"));
 
             p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             Assert.Equal(0, p.ExitCode);
             Assert.DoesNotContain("COM3", File.ReadAllText(DriverValues));
             Assert.DoesNotContain("DisableOnReleaseAndClose", File.ReadAllText(DriverValues));
+            Assert.Contains("type=\"int\">5<", File.ReadAllText(DriverValues));
         }
 
         [Theory]
