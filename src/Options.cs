@@ -119,9 +119,9 @@ namespace ELDEVIK
                         string comport = "COM" + value.ToString();
                         // The port is accepted only if some value under SERIALCOMM equals "COM"
                         // plus the number, e.g. 3 must match "COM3" exactly.
-                        foreach (string vSubKey in key.GetValueNames())
+                        foreach (string vSubValue in key.GetValueNames())
                         {
-                            if (key.GetValue(vSubKey).ToString().CompareTo(comport) == 0)
+                            if (key.GetValue(vSubValue).ToString().CompareTo(comport) == 0)
                             {
                                 key.Close();
                                 _ComPort = value;

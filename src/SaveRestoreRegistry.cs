@@ -62,8 +62,8 @@ namespace ELDEVIK
 
                 // If Save failed or found no key, this map is empty and the restore only leaves
                 // the key with no values.
-                foreach (string vSubKey in DataSaver.Keys)
-                    key.SetValue(vSubKey, DataSaver[vSubKey].Key, DataSaver[vSubKey].Value);
+                foreach (string vSubValue in DataSaver.Keys)
+                    key.SetValue(vSubValue, DataSaver[vSubValue].Key, DataSaver[vSubValue].Value);
 
                 key.Close();
                 key = null;

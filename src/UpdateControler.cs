@@ -302,7 +302,7 @@ namespace ELDEVIK
                 reg.Close();
                 reg = null;
             }
-            catch (Exception each)
+            catch (Exception ex)
             {
                 // The key may be either of the two opened above, depending on where the failure
                 // happened.
@@ -312,7 +312,7 @@ namespace ELDEVIK
                     reg = null;
                 }
 
-                return Exception(each);
+                return Exception(ex);
             }
             return true;
         }
