@@ -194,9 +194,7 @@ namespace ELDEVIK
 
                     if (o.UseShortModelNames)
                     {
-                        Dictionary<string, string> d = o.ShortModelNumbers;
-
-                        foreach (KeyValuePair<string, string> kvp in d)
+                        foreach (KeyValuePair<string, string> kvp in o.ShortModelNumbers)
                         {
                             // Each key is compared against a prefix of Model of the same length.
                             // Model must be at least as long as every key, or Substring throws.
@@ -260,7 +258,6 @@ namespace ELDEVIK
                 // The ServiceOPOS value holds a further registry path, which is opened next to
                 // find the StatsFile folder.
                 reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OLEforRetail\ServiceOPOS");
-                reg.GetValueNames();
 
                 String regpath = reg.GetValue("ServiceOPOS").ToString();
                 reg.Close();
