@@ -91,7 +91,7 @@ namespace ELDEVIK
                         System.Threading.Thread.Sleep(options.TimeoutDelay * 1000);
 
                         //Next - Reconnect With Options - Last Connect Baud Rate Is Used.
-                        if ((result == 0 || result == 2200) && UC.ConnectToScanner(options))
+                        if ((result == 0 || result == (int)OPOSCONSTANTSLib.OPOS_Constants.OPOS_SUE_UF_COMPLETE) && UC.ConnectToScanner(options))
                         {
                             //Fetch The Same Details.
                             Dictionary<string, string> FinishDetails = UC.GetScannerDetails(options);

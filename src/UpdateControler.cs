@@ -51,7 +51,7 @@ namespace ELDEVIK
         {
             // Finish code 2200 is reported to callers as 0. Every other code is passed through
             // unchanged.
-            if (finish_code == 2200)
+            if (finish_code == (int)OPOSCONSTANTSLib.OPOS_Constants.OPOS_SUE_UF_COMPLETE)
             {
                 FinishCode = 0;
             }

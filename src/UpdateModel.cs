@@ -276,9 +276,9 @@ namespace ELDEVIK
         private void Scanner_StatusUpdateEvent(int Data)
         {
 
-            int EventBase = 2100;
+            int EventBase = (int)OPOSCONSTANTSLib.OPOS_Constants.OPOS_SUE_UF_PROGRESS;
 
-            int EndBase = 2200;
+            int EndBase = (int)OPOSCONSTANTSLib.OPOS_Constants.OPOS_SUE_UF_COMPLETE;
 
             //Progress Status
             if (Data >= EventBase && Data < EndBase)
@@ -301,7 +301,7 @@ namespace ELDEVIK
 
                 // 2200 marks success; the state returns to Connected so disconnect is allowed
                 // again.
-                case 2200:
+                case (int)OPOSCONSTANTSLib.OPOS_Constants.OPOS_SUE_UF_COMPLETE:
                     
                     Log(string.Format("Firmware Update Completed Successfully: {0}", (OPOSCONSTANTSLib.OPOS_Constants)Data));
 
@@ -314,7 +314,7 @@ namespace ELDEVIK
                 
                 // 2201 to 2205 are failure results; the state also returns to Connected so the
                 // scanner can still be released.
-                case 2201:
+                case (int)OPOSCONSTANTSLib.OPOS_Constants.OPOS_SUE_UF_FAILED_DEV_OK:
                 case 2202:
                 case 2203:
                 case 2204:
